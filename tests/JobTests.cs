@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace GalbeMex.Tests {
@@ -33,6 +35,24 @@ namespace GalbeMex.Tests {
                 Assert.Equal(0, Sandbox.Wait(box.Start("mono", Sandbox.Quote(Sandbox.Exe) + " --shot " + Sandbox.Quote(png) + " 1")));
                 using (Image image = Image.FromFile(png))
                     Assert.Equal(new Size(480, 270), image.Size);
+            }
+        }
+
+        // stubs/start.sh : paquet remplaçant, puis la fenêtre, qui ouvre le launcher remplaçant et se ferme.
+        [Fact]
+        public void WindowUpdatesThenOpensTheLauncher() {
+            using (var box = new Sandbox()) {
+                var before = Process.GetProcessesByName("Minecraft").Select(p => p.Id).ToList();
+                var psi = box.Start("bash", Sandbox.Quote(Path.Combine(Sandbox.Repo, "stubs", "start.sh")));
+                psi.EnvironmentVariables["PORT"] = Sandbox.FreePort().ToString();
+                try {
+                    Assert.Equal(0, Sandbox.Wait(psi));
+                    AssertPackInstalled(box);
+                    Assert.Contains(Process.GetProcessesByName("Minecraft"), p => !before.Contains(p.Id));
+                } finally {
+                    foreach (Process p in Process.GetProcessesByName("Minecraft").Where(p => !before.Contains(p.Id)))
+                        p.Kill();
+                }
             }
         }
     }
