@@ -23,6 +23,7 @@ namespace GalbeMex.Tests {
         public string Url;
         public readonly List<string> Requests = new List<string>();     // chemins demandés au serveur
         public readonly List<string> Statuses = new List<string>();
+        public readonly HashSet<string> Once = new HashSet<string>();   // servis une seule fois
         readonly HttpListener listener = new HttpListener();
 
         public Sandbox(string pack = null) {
@@ -45,6 +46,7 @@ namespace GalbeMex.Tests {
                 lock (Requests) Requests.Add(relative);
                 if (File.Exists(file)) {
                     byte[] data = File.ReadAllBytes(file);
+                    if (Once.Contains(relative)) File.Delete(file);
                     c.Response.OutputStream.Write(data, 0, data.Length);
                 } else {
                     c.Response.StatusCode = 404;
@@ -109,6 +111,18 @@ namespace GalbeMex.Tests {
                     Assert.Fail(psi.FileName + " " + psi.Arguments + " : pas fini en 120 s");
                 }
                 return p.ExitCode;
+            }
+        }
+
+        // Mono nomme ses processus « mono-sgen » : on les trouve par leur ligne de commande.
+        public static void KillAll(string marker) {
+            foreach (string dir in Directory.GetDirectories("/proc")) {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid) || pid == Process.GetCurrentProcess().Id) continue;
+                try {
+                    if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(marker))
+                        Process.GetProcessById(pid).Kill();
+                } catch (Exception) {}
             }
         }
 
