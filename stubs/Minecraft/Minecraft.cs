@@ -1,7 +1,7 @@
 // Remplaçant du launcher officiel de Minecraft, que cette machine ne peut pas avoir :
 // une fenêtre vide au titre du launcher, ouverte jusqu'à ce qu'on la ferme. Lancé par
-// Mono sous le nom Minecraft.exe, son processus s'appelle « Minecraft », comme celui
-// que cherche Updater.LauncherRunning.
+// stubs/explorer.exe sous une copie de mono nommée « Minecraft », son processus porte
+// le nom que cherche Updater.LauncherRunning.
 using System;
 using System.Windows.Forms;
 
