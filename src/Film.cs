@@ -41,7 +41,7 @@ namespace GalbeMex
         public System.Drawing.Bitmap Frame()
         {
             if (!Opened || Failed) return null;
-            System.Windows.Media.DrawingVisual picture = new System.Windows.Media.DrawingVisual();
+            DrawingVisual picture = new DrawingVisual();
             using (DrawingContext draw = picture.RenderOpen())
             {
                 draw.DrawVideo(player, new Rect(0, 0, width, height));

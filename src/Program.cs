@@ -32,7 +32,7 @@ namespace GalbeMex {
                                 main.Refresh();
                                 System.Threading.Thread.Sleep(30);
                             }
-                            System.IO.File.WriteAllText(args[1] + ".txt", main.FilmState());
+                            File.WriteAllText(args[1] + ".txt", main.FilmState());
                         }
                         main.DrawToBitmap(bmp, new System.Drawing.Rectangle(System.Drawing.Point.Empty, main.ClientSize));
                         bmp.Save(args[1]);
@@ -42,7 +42,7 @@ namespace GalbeMex {
             }
 
             // HTTPS est refusé par .NET sans ce réglage explicite.
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             string appdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             GameDir = Env("GALBEMEX_GAME_DIR", Path.Combine(appdata, ".galbemex"));
