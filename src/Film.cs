@@ -55,19 +55,17 @@ namespace GalbeMex
         }
 
         // Tells whether the video actually put a picture there, and how far it has got.
-        public string At()
+        public string State()
         {
             long sum = 0;
             for (int i = 0; i < pixels.Length; i += 997) sum += pixels[i];
-            string there;
             try
             {
-                there = "picture " + sum + ", " + player.Position.TotalSeconds.ToString("0.0") + " s of "
+                return "picture " + sum + ", " + player.Position.TotalSeconds.ToString("0.0") + " s of "
                     + (player.NaturalDuration.HasTimeSpan ? player.NaturalDuration.TimeSpan.TotalSeconds.ToString("0") : "?")
                     + ", " + player.NaturalVideoWidth + " x " + player.NaturalVideoHeight;
             }
-            catch (Exception ex) { there = ex.Message; }
-            return there;
+            catch (Exception ex) { return ex.Message; }
         }
 
         public void Close()

@@ -109,11 +109,11 @@ namespace GalbeMex {
         }
 
         public string FilmState() {
-            return film == null ? "" : FilmAt();
+            return film == null ? "" : DescribeFilm();
         }
 
-        string FilmAt() {
-            return film.Failed ? "échec : " + film.Why : film.At();
+        string DescribeFilm() {
+            return film.Failed ? "échec : " + film.Why : film.State();
         }
 
         void DrawFilm(Graphics g) {
